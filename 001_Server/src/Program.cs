@@ -39,7 +39,7 @@ namespace Server {
                     byte[] readBuffer = ReadRequest(client);
 
                     switch(RalnoRoProtokol.ParseRequest(readBuffer)) {
-                        case TypOperace.CONNECTION_TEST: {
+                        case TypOperace.Test: {
                             Console.WriteLine("Klient testuje dostupnost svého serveru.");
                             string jmeno = RalnoRoProtokol.AcceptRequestConectionTest(readBuffer);
 
@@ -52,12 +52,12 @@ namespace Server {
                             }
                             break;
                         }
-                        case TypOperace.GET_LAYERS: {
+                        case TypOperace.Info: {
                             Console.WriteLine("Klient si žádá seznam dostupných dat.");
                             response=RalnoRoProtokol.SendResponseGetLayers(HandleGetParameters());
                             break;
                         }
-                        case TypOperace.GET_DATA: {
+                        case TypOperace.Data: {
                             DataStruct data=RalnoRoProtokol.AcceptRequestGetData(readBuffer);
                             Console.WriteLine("Klient si žádá mapová data od: {0} x {1} do: {2} x {3}",
                                 data.MinX, data.MinY, data.MaxX, data.MaxY);
@@ -289,10 +289,10 @@ namespace Server {
         }
 
         /// <summary>
-        /// Reads only what has already arrived; a request still in transit is cut short or comes
-        /// back empty.
+        /// Waits for the request's first bytes, then reads what has already arrived.
         /// </summary>
         private static byte[] ReadRequest(TcpClient client) {
+            client.Client.Poll(-1, SelectMode.SelectRead);
             byte[] ret = new byte[client.Available];
             client.Client.Receive(ret);
 

@@ -15,7 +15,7 @@ namespace GUIKlient
     public class Controler
     {
         //Testovací server
-        private const String MujServer = "DEMOSERVER";
+        private const String MujServer = "LANDEVEXSERVER";
         public const int maxZoom = 10;
         private ServerData infoODatech;
         /// <summary>
@@ -294,8 +294,8 @@ namespace GUIKlient
                                 foreach (var po in mapdata.Objekty)
                                 {
                                     // A new Pen is created for every object and is never disposed.
-                                    if (po.TypObj == TypObjektu.POLYGON) { gd.DrawPolygon(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }
-                                    if (po.TypObj == TypObjektu.LINE) { gd.DrawLines(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }                                   
+                                    if (po.TypObj == TypObjektu.Polygon) { gd.DrawPolygon(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }
+                                    if (po.TypObj == TypObjektu.Poly_line) { gd.DrawLines(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }                                   
                                 }
                             }
                         }
@@ -455,11 +455,11 @@ namespace GUIKlient
             Point[] outData = new Point[data.Length];
             for (int i = 0; i < data.Length; i++)
             {
-                // Maps the point to a percentage of Oblast's width, 0 at latL and 100 at latR.
-                // Example: latL 10, latR 30, X 15 gives 25. If latR equals latL, the divisor is
+                // Maps the point to a percentage of Oblast's width, 0 at MinX and 100 at MaxX.
+                // Example: MinX 10, MaxX 30, X 15 gives 25. If MaxX equals MinX, the divisor is
                 // zero and the result is infinity or NaN.
-                Double xx = (data[i].X - Oblast.latL) / ((Oblast.latR - Oblast.latL) / 100);
-                Double yy = (data[i].Y - Oblast.longL) / ((Oblast.longR - Oblast.longL) / 100);
+                Double xx = (data[i].X - Oblast.MinX) / ((Oblast.MaxX - Oblast.MinX) / 100);
+                Double yy = (data[i].Y - Oblast.MinY) / ((Oblast.MaxY - Oblast.MinY) / 100);
                 // x = x1+(x2-x1)* ((px-Px1)/Px2-Px1) // y = y1+(y2-y1)* ((py-Py1)/Py2-Py1) 
                 outData[i] = new Point((int)(g.VisibleClipBounds.Width / 100 * xx), (int)g.VisibleClipBounds.Height - (int)(g.VisibleClipBounds.Height / 100 * yy));
 
