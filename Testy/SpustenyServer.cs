@@ -40,15 +40,18 @@ namespace Testy
         }
 
         /// <summary>
-        /// Pošle požadavek serveru a přečte odpověď až do uzavření spojení.
+        /// Pošle požadavek serveru (prvních odeslatPredPauzou bajtů ještě před pauzou), ukončí
+        /// odesílání a přečte odpověď až do uzavření spojení.
         /// </summary>
-        public static byte[] Posli(byte[] pozadavek, int pauzaPredOdeslanim = 0)
+        public static byte[] Posli(byte[] pozadavek, int pauzaPredOdeslanim = 0, int odeslatPredPauzou = 0)
         {
             using (TcpClient klient = new TcpClient())
             {
                 klient.Connect(IPAddress.Loopback, 1234);
+                klient.GetStream().Write(pozadavek, 0, odeslatPredPauzou);
                 Thread.Sleep(pauzaPredOdeslanim);
-                klient.GetStream().Write(pozadavek, 0, pozadavek.Length);
+                klient.GetStream().Write(pozadavek, odeslatPredPauzou, pozadavek.Length - odeslatPredPauzou);
+                klient.Client.Shutdown(SocketShutdown.Send);
                 MemoryStream odpoved = new MemoryStream();
                 klient.GetStream().CopyTo(odpoved);
                 return odpoved.ToArray();

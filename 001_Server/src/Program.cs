@@ -81,8 +81,12 @@ namespace Server {
                     response=RalnoRoProtokol.SendErrorResponse(ex.Message);
                 } finally {
                     // Runs on success and failure, so the client always gets a reply before the
-                    // connection closes.
-                    SendResponse(client,response);
+                    // connection closes; a client that has already left is only logged.
+                    try {
+                        SendResponse(client,response);
+                    } catch(Exception ex) {
+                        Console.WriteLine(ex.Message);
+                    }
                     client.Close();
                     Console.WriteLine("Připojení uzavřeno");
                 }
@@ -101,7 +105,7 @@ namespace Server {
                     // are "1".
                     if(data.atributy[j][1] == "1" && data.atributy[j][i+1] == "1") {
                         MapData md = new MapData(data.atributy[j][i]);
-                        using(FileStream fs=new FileStream(CestaVrstvy(data.atributy[j][i]), FileMode.Open)) {
+                        using(FileStream fs=new FileStream(CestaVrstvy(data.atributy[j][i]), FileMode.Open, FileAccess.Read)) {
 
                             try {
                                 using(BinaryReader reader=new BinaryReader(fs)) {
@@ -129,16 +133,15 @@ namespace Server {
                                     fs.Seek(100L, SeekOrigin.Begin);
 
                                     while(fs.Length>fs.Position) {
-                                        // Skips the 8-byte record header (record number and
-                                        // content length), so the content length is never used to
-                                        // find the next record.
-                                        fs.Seek(8L, SeekOrigin.Current);
+                                        // Skips the record number and reads the content length,
+                                        // a big-endian int in 16-bit words.
+                                        fs.Seek(4L, SeekOrigin.Current);
+                                        int delkaObsahu = IPAddress.NetworkToHostOrder(reader.ReadInt32()) * 2;
 
                                         int shapeType = reader.ReadInt32();
                                         // Only types 3 (polyline) and 5 (polygon) share this
-                                        // layout; any other type is logged and its content is not
-                                        // skipped, so the following reads start inside that
-                                        // record.
+                                        // layout; any other type is logged and the rest of its
+                                        // content is skipped.
                                         if(shapeType == 5 || shapeType == 3) {
 
                                             double[] bBox=new double[4];
@@ -183,8 +186,10 @@ namespace Server {
 
                                                 md.Objekty.Add(record);
                                             }
-                                        } else
+                                        } else {
                                             Console.WriteLine("Zadaný objekt není POLYGON ci POLYLINE !! - "+ shapeType);
+                                            fs.Seek(delkaObsahu - 4, SeekOrigin.Current);
+                                        }
 
                                     }
 
@@ -252,7 +257,7 @@ namespace Server {
                     MapData md = new MapData(cesty[i][j]);
 
                     //Načteme obecné položky shapu:
-                    using(FileStream fs=new FileStream(cesty[i][j]+ "/data.shp", FileMode.Open)) {
+                    using(FileStream fs=new FileStream(cesty[i][j]+ "/data.shp", FileMode.Open, FileAccess.Read)) {
                         try {
                             using(BinaryReader reader=new BinaryReader(fs)) {
 
@@ -289,12 +294,26 @@ namespace Server {
         }
 
         /// <summary>
-        /// Waits for the request's first bytes, then reads what has already arrived.
+        /// Waits for the request's first bytes, then reads what has already arrived. A Data
+        /// request carries its total length in bytes 1 to 4, so it is read until that length has
+        /// arrived or the client stops sending.
         /// </summary>
         private static byte[] ReadRequest(TcpClient client) {
             client.Client.Poll(-1, SelectMode.SelectRead);
             byte[] ret = new byte[client.Available];
-            client.Client.Receive(ret);
+            int precteno = client.Client.Receive(ret);
+            while(precteno > 0 && ret[0] == (byte)TypOperace.Data) {
+                int delka = precteno < 5 ? 5 : BitConverter.ToInt32(ret, 1);
+                if(delka <= precteno)
+                    break;
+                Array.Resize(ref ret, delka);
+                int dalsi = client.Client.Receive(ret, precteno, delka - precteno, SocketFlags.None);
+                if(dalsi == 0) {
+                    Array.Resize(ref ret, precteno);
+                    break;
+                }
+                precteno += dalsi;
+            }
 
             return ret;
         }

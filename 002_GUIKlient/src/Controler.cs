@@ -293,9 +293,8 @@ namespace GUIKlient
                             {
                                 foreach (var po in mapdata.Objekty)
                                 {
-                                    // A new Pen is created for every object and is never disposed.
-                                    if (po.TypObj == TypObjektu.Polygon) { gd.DrawPolygon(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }
-                                    if (po.TypObj == TypObjektu.Poly_line) { gd.DrawLines(new Pen(Brushes.Black), this.ToPoints(po.Souradnice, gd)); }                                   
+                                    if (po.TypObj == TypObjektu.Polygon) { gd.DrawPolygon(Pens.Black, this.ToPoints(po.Souradnice, gd)); }
+                                    if (po.TypObj == TypObjektu.Poly_line) { gd.DrawLines(Pens.Black, this.ToPoints(po.Souradnice, gd)); }                                   
                                 }
                             }
                         }

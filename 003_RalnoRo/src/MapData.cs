@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace RalnoRo
@@ -19,7 +20,7 @@ namespace RalnoRo
         }
 
         /// <summary>
-        /// Odstraňuje objekty, které neleží v ohraničení zaslaném od klienta.
+        /// Odstraňuje objekty, jejichž rozsah nezasahuje do ohraničení zaslaného od klienta.
         /// </summary>
         /// <param name="hranice">Hranice odeslaná od klienta</param>
         public void Optimalizovat(DataStruct hranice)
@@ -53,26 +54,24 @@ namespace RalnoRo
         }
 
         /// <summary>
-        /// Odstraňuje objekty, které neleží v ohraničení zaslaném od klienta.
+        /// Odstraňuje objekty, jejichž rozsah nezasahuje do ohraničení zaslaného od klienta.
         /// </summary>
         /// <param name="hranice">Hranice odeslaná od klienta</param>
         internal void Optimalizovat(DataStruct hranice)
         {
             for (int i = Objekty.Count - 1; i >= 0; i--)
             {
-                //Objekt ležící mimo omezující rámeček je odstraněn
-                bool usekPred = false;
+                //Objekt, jehož rozsah leží celý mimo omezující rámeček, je odstraněn
+                double minX = double.MaxValue, minY = double.MaxValue, maxX = double.MinValue, maxY = double.MinValue;
                 PointD[] souradnice = Objekty[i].Souradnice;
                 for (int j = 0; j < Objekty[i].PocetBodu(); j++)
                 {
-                    if (hranice.MinX <= souradnice[j].X && souradnice[j].X <= hranice.MaxX &&
-                        hranice.MinY <= souradnice[j].Y && souradnice[j].Y <= hranice.MaxY)
-                    {
-                        usekPred = true;
-                        break;
-                    }
+                    minX = Math.Min(minX, souradnice[j].X);
+                    minY = Math.Min(minY, souradnice[j].Y);
+                    maxX = Math.Max(maxX, souradnice[j].X);
+                    maxY = Math.Max(maxY, souradnice[j].Y);
                 }
-                if (!usekPred)
+                if (maxX < hranice.MinX || minX > hranice.MaxX || maxY < hranice.MinY || minY > hranice.MaxY)
                     Objekty.RemoveAt(i);
             }
         }
