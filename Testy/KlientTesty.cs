@@ -119,7 +119,7 @@ namespace Testy
         public void NastavitPomerPocitaRohPodleZoomuAStran()
         {
             Controler controler = new Controler(new Panel());
-            controler.dataKDispozici = new DataKDispozici { MinX = 0, MinY = 0, MaxX = 200, MaxY = 100 };
+            controler.DataKDispozici = new DataKDispozici { MinX = 0, MinY = 0, MaxX = 200, MaxY = 100 };
             // Příklad z ZmenaOblasti: MaxY 100, y 0, poměr 1.5 a zoom 2 dávají 123 x 82.
             Assert.Equal(new PointF(123, 82), controler.NastavitPomer(150, 100, "0", "0", 2));
             Assert.Throws<ArgumentOutOfRangeException>(() => controler.NastavitPomer(150, 100, "-5", "0", 2));

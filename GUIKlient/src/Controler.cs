@@ -71,14 +71,14 @@ namespace GUIKlient
             get { return platno; }
             set { platno = value; }
         }
-        private DataKDispozici dataKDispozici1;
+        private DataKDispozici dataKDispozici;
         /// <summary>
         /// Data načtená od serveru.
         /// </summary>
-        public DataKDispozici dataKDispozici
+        public DataKDispozici DataKDispozici
         {
-            get { return dataKDispozici1; }
-            set { dataKDispozici1 = value; }
+            get { return dataKDispozici; }
+            set { dataKDispozici = value; }
         }
         private int sirka;
         /// <summary>
@@ -107,14 +107,14 @@ namespace GUIKlient
             get { return zoom; }
             set { zoom = value; }
         }
-        private float pomerStran1;
+        private float pomerStran;
         /// <summary>
         /// Poměr stran platna.
         /// </summary>
-        public float pomerStran
+        public float PomerStran
         {
-            get { return pomerStran1; }
-            set { pomerStran1 = value; }
+            get { return pomerStran; }
+            set { pomerStran = value; }
         }
 
         /// <summary>
@@ -187,15 +187,15 @@ namespace GUIKlient
                 //Čtení odpovědi od serveru
                 answer = ReadResponse(client);
                 //Data To Disp
-                dataKDispozici = RalnoRoProtokol.AcceptResponseGetLayers(answer);               
+                DataKDispozici = RalnoRoProtokol.AcceptResponseGetLayers(answer);               
                 //Načtení datové struktury z prijatých dat;
                 this.InfoODatech = new ServerData();
-                this.InfoODatech.NactiData(this.dataKDispozici.atributy);
+                this.InfoODatech.NactiData(this.DataKDispozici.atributy);
                 //Vypsání rozsahu dat do Textboxů
-                x.Text = this.dataKDispozici.MinX.ToString();
-                y.Text = this.dataKDispozici.MinY.ToString();
-                xx.Text = this.dataKDispozici.MaxX.ToString();
-                yy.Text = this.dataKDispozici.MaxY.ToString();
+                x.Text = this.DataKDispozici.MinX.ToString();
+                y.Text = this.DataKDispozici.MinY.ToString();
+                xx.Text = this.DataKDispozici.MaxX.ToString();
+                yy.Text = this.DataKDispozici.MaxY.ToString();
                 //Aktualizace seznamu vrstev a lokací
                 AktualizujVrstvy(ref lbox);
             }
@@ -318,7 +318,7 @@ namespace GUIKlient
             this.Vyska = vyska;
             // When vyska is 0, this produces infinity or NaN, and the value then affects
             // ZmenaOblasti.
-            pomerStran = (float)sirka / (float)vyska;
+            PomerStran = (float)sirka / (float)vyska;
             return this.ZmenaOblasti(x, y, zoom);
         }
         /// <summary>
@@ -332,16 +332,16 @@ namespace GUIKlient
         {
             PointF pos = this.TestSouradnic(x, y);
             PointF outPoint = new PointF();
-            double xx = this.dataKDispozici.MaxX - pos.X;
-            double yy = this.dataKDispozici.MaxY - pos.Y;
+            double xx = this.DataKDispozici.MaxX - pos.X;
+            double yy = this.DataKDispozici.MaxY - pos.Y;
             // The x span is replaced by the y span times the panel's aspect ratio, so the returned
             // corner keeps the panel's proportions whatever the data extent is in x.
-            xx = yy * this.pomerStran;
-            // Y is counted down from dataKDispozici.MaxY in steps of yy/(maxZoom+1), so zoom 0
+            xx = yy * this.PomerStran;
+            // Y is counted down from DataKDispozici.MaxY in steps of yy/(maxZoom+1), so zoom 0
             // gives MaxY and zoom 10 leaves one step above pos.Y. Example: MaxY 100, pos.Y 0, zoom
             // 2 gives 100 - (100/11)*2 = 81.8, rounded to 82.
-            outPoint.Y = (float)Math.Round((this.dataKDispozici.MaxY - (yy / (maxZoom + 1)) * zoom));
-            // X runs the same way from pos.X + xx. Example: pos.X 0, yy 100, pomerStran 1.5 gives
+            outPoint.Y = (float)Math.Round((this.DataKDispozici.MaxY - (yy / (maxZoom + 1)) * zoom));
+            // X runs the same way from pos.X + xx. Example: pos.X 0, yy 100, PomerStran 1.5 gives
             // xx 150, and zoom 2 gives 150 - (150/11)*2 = 122.7, rounded to 123.
             outPoint.X = (float)Math.Round((pos.X + xx - (xx / (maxZoom + 1)) * zoom));
             return outPoint;
@@ -402,9 +402,9 @@ namespace GUIKlient
             // Coordinates up to one unit outside the server's extent are allowed. Beyond that the
             // call throws ArgumentOutOfRangeException, which GetData's FormatException handler
             // does not catch.
-            if (x < (this.dataKDispozici.MinX - 1) || x > (this.dataKDispozici.MaxX + 1) || y < (this.dataKDispozici.MinY - 1) || y > (this.dataKDispozici.MaxY + 1))
+            if (x < (this.DataKDispozici.MinX - 1) || x > (this.DataKDispozici.MaxX + 1) || y < (this.DataKDispozici.MinY - 1) || y > (this.DataKDispozici.MaxY + 1))
             {
-                throw new ArgumentOutOfRangeException("Zadané souřadnice nejsou v povoleném rozsahu " + this.dataKDispozici.MinX + " x " + this.dataKDispozici.MinY + " až " + this.dataKDispozici.MaxX + " x " + this.dataKDispozici.MaxY);
+                throw new ArgumentOutOfRangeException("Zadané souřadnice nejsou v povoleném rozsahu " + this.DataKDispozici.MinX + " x " + this.DataKDispozici.MinY + " až " + this.DataKDispozici.MaxX + " x " + this.DataKDispozici.MaxY);
             }
             xy.X = x;
             xy.Y = y;
