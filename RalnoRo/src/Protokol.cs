@@ -159,9 +159,9 @@ namespace RalnoRo
         /// <returns>Formát požadavku: ID \ Jméno serveru v kódování Unicode.</returns>
         public static byte[] SendRequestConectionTest(string serverName)
         {
-            byte[] nameBilder = Encoding.Unicode.GetBytes(serverName);
-            byte[] request = new byte[nameBilder.Length + 1];
-            nameBilder.CopyTo(request, 1);
+            byte[] nameBytes = Encoding.Unicode.GetBytes(serverName);
+            byte[] request = new byte[nameBytes.Length + 1];
+            nameBytes.CopyTo(request, 1);
             request[0] = (byte)TypOperace.Test;
             return request;
         }
@@ -283,10 +283,10 @@ namespace RalnoRo
                 info.atributy[i] = new string[len];
                 for (int j = 0; j < len; j++)
                 {
-                    int tmp = NactiPocet(request, index, 1, "request");
+                    int delkaTextu = NactiPocet(request, index, 1, "request");
                     index += 4;
-                    info.atributy[i][j] = Encoding.Unicode.GetString(request, index, tmp);
-                    index += tmp;
+                    info.atributy[i][j] = Encoding.Unicode.GetString(request, index, delkaTextu);
+                    index += delkaTextu;
                     info.atributy[i][j + 1] = request[index] == 1 ? "1" : "0";
                     index += 1;
                     j++;
@@ -559,10 +559,10 @@ namespace RalnoRo
                 result[j] = new string[length2];
                 for (int k = 0; k < length2; k++)
                 {
-                    int tmp = BitConverter.ToInt32(response, i);
+                    int delkaTextu = BitConverter.ToInt32(response, i);
                     i += 4;
-                    string value = Encoding.Unicode.GetString(response, i, tmp);
-                    i += tmp;
+                    string value = Encoding.Unicode.GetString(response, i, delkaTextu);
+                    i += delkaTextu;
                     result[j][k] = value;
                 }
             }

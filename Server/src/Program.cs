@@ -237,16 +237,16 @@ namespace Server {
             double value = 0.0;
 
             //Načítáme všechny mapy které máme:
-            string[] tmpCesty = Directory.GetDirectories(@"mapy");
-            string[][] cesty=new string[tmpCesty.Length][];
-            for(int i = 0; i < tmpCesty.Length; i++) {
+            string[] lokace = Directory.GetDirectories(@"mapy");
+            string[][] cesty=new string[lokace.Length][];
+            for(int i = 0; i < lokace.Length; i++) {
                 //načteme všchny vrstvy ve složce:
-                string[] tmpAtr = Directory.GetDirectories(tmpCesty[i]);   //vsechny nazvy
-                cesty[i]=new string[tmpAtr.Length+1];
+                string[] vrstvy = Directory.GetDirectories(lokace[i]);   //vsechny nazvy
+                cesty[i]=new string[vrstvy.Length+1];
                 // Slot 0 holds the database path, layers follow from slot 1, which is why the loop
                 // below starts at j = 1.
-                cesty[i][0]=tmpCesty[i];       //první je celkovej nazev
-                tmpAtr.CopyTo(cesty[i], 1);     //a tam ostatní
+                cesty[i][0]=lokace[i];       //první je celkovej nazev
+                vrstvy.CopyTo(cesty[i], 1);     //a tam ostatní
 
             }
             ret.atributy = cesty;       //hotovo se strukturou atributů
