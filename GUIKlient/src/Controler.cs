@@ -239,7 +239,7 @@ namespace GUIKlient
                 }
                 catch (FormatException ex)
                 {
-                    MessageBox.Show(ex.Message.ToString(), "Špatný formát dat");
+                    MessageBox.Show(ex.Message, "Špatný formát dat");
                 }
             }
         }
@@ -318,7 +318,7 @@ namespace GUIKlient
             this.Vyska = vyska;
             // When vyska is 0, this produces infinity or NaN, and the value then affects
             // ZmenaOblasti.
-            PomerStran = (float)sirka / (float)vyska;
+            PomerStran = (float)sirka / vyska;
             return this.ZmenaOblasti(x, y, zoom);
         }
         /// <summary>
@@ -383,8 +383,7 @@ namespace GUIKlient
             {
                 throw new FormatException("Špatně zadané souřadnice pro vykreslení.");
             }
-            DataStruct data = new DataStruct(x1, y1, x2, y2);
-            return data;
+            return new DataStruct(x1, y1, x2, y2);
         }
         /// <summary>
         /// Testuje četbu čísel.
@@ -394,7 +393,6 @@ namespace GUIKlient
         private PointF TestSouradnic(String lat1, String long1)
         {
             float x, y;
-            PointF xy = new PointF();
             if (!(float.TryParse(lat1, out x) && float.TryParse(long1, out y)))
             {
                 throw new FormatException("Špatně zadané souřadnice pro vykreslení.");
@@ -406,9 +404,7 @@ namespace GUIKlient
             {
                 throw new ArgumentOutOfRangeException("Zadané souřadnice nejsou v povoleném rozsahu " + this.DataKDispozici.MinX + " x " + this.DataKDispozici.MinY + " až " + this.DataKDispozici.MaxX + " x " + this.DataKDispozici.MaxY);
             }
-            xy.X = x;
-            xy.Y = y;
-            return xy;
+            return new PointF(x, y);
         }
         /// <summary>
         /// Odešle požadavek na server.

@@ -138,7 +138,7 @@ namespace RalnoRo
         {
             Souradnice = new PointD[pocetBodu];
             TypObj = (TypObjektu)typObjektu;
-            switch ((TypObjektu)typObjektu)
+            switch (TypObj)
             {
                 case TypObjektu.Point:
                 case TypObjektu.Poly_line:

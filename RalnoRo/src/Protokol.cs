@@ -98,8 +98,7 @@ namespace RalnoRo
             if (message != null)
             {
                 bytes = Encoding.Unicode.GetBytes(message);
-                byte[] length = BitConverter.GetBytes(bytes.Length);
-                output.AddRange(length);//Délka dat
+                output.AddRange(BitConverter.GetBytes(bytes.Length));//Délka dat
                 output.AddRange(bytes);
             }
             bytes = BitConverter.GetBytes(output.Count + 4);
@@ -199,8 +198,7 @@ namespace RalnoRo
         {
             if (request[0] == (byte)TypOperace.Test)
             {
-                string name = Encoding.Unicode.GetString(request, 1, request.Length - 1);
-                return name;
+                return Encoding.Unicode.GetString(request, 1, request.Length - 1);
             }
             else
                 throw new ArgumentException("Špatné ID operace.", "request");
@@ -241,9 +239,7 @@ namespace RalnoRo
                 for (int j = 0; j < len * 2; j++)
                 {
                     bytes = Encoding.Unicode.GetBytes(data.atributy[i][j]);
-                    int tmp = bytes.Length;//Uloži se délka
-                    byte[] byt = BitConverter.GetBytes(tmp);
-                    output.AddRange(byt);
+                    output.AddRange(BitConverter.GetBytes(bytes.Length));//Uloží se délka
                     output.AddRange(bytes);
                     output.Add(data.atributy[i][j + 1] == "1" ? (byte)1 : (byte)0);
                     j++;
@@ -325,8 +321,7 @@ namespace RalnoRo
             for (int i = 0; i < dataSet.Vrstvy.Count; i++)
             {
                 bytes = Encoding.Unicode.GetBytes(dataSet.Vrstvy[i].Nazev);
-                byte[] length = BitConverter.GetBytes(bytes.Length);
-                output.AddRange(length);
+                output.AddRange(BitConverter.GetBytes(bytes.Length));
                 output.AddRange(bytes);
 
                 bytes = BitConverter.GetBytes(dataSet.Vrstvy[i].Objekty.Count);
@@ -516,8 +511,7 @@ namespace RalnoRo
                 for (int j = 0; j < length2; j++)
                 {
                     bytes = Encoding.Unicode.GetBytes(data.atributy[i][j]);
-                    byte[] tmp = BitConverter.GetBytes(bytes.Length);
-                    output.AddRange(tmp);
+                    output.AddRange(BitConverter.GetBytes(bytes.Length));
                     output.AddRange(bytes);
                 }
             }
@@ -561,9 +555,8 @@ namespace RalnoRo
                 {
                     int delkaTextu = BitConverter.ToInt32(response, i);
                     i += 4;
-                    string value = Encoding.Unicode.GetString(response, i, delkaTextu);
+                    result[j][k] = Encoding.Unicode.GetString(response, i, delkaTextu);
                     i += delkaTextu;
-                    result[j][k] = value;
                 }
             }
             data.MinX = BitConverter.ToDouble(response, i);

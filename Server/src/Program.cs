@@ -12,8 +12,7 @@ namespace Server {
         static void Main(string[] args) {
             Console.Title = "Server";
 
-            bool a=Directory.Exists("mapy");
-            if(!a)
+            if(!Directory.Exists("mapy"))
                 Console.WriteLine("VAROVÁNÍ: CHYBÍ ADRESÁŘ S DATY V ADRESÁŘI {0}", Directory.GetCurrentDirectory());
 
             IPAddress ip = IPAddress.Parse("127.0.0.1");
@@ -179,9 +178,7 @@ namespace Server {
                                                 // point arrays, both advancing together over one
                                                 // part.
                                                 for(int l = 0,m = parts[k]; m < (k + 1 < parts.Length?parts[k + 1]:numPoints); l++,m++) {
-                                                    PointD point=new PointD(pointsX[m], pointsY[m]);
-
-                                                    record.Souradnice[l] = point;
+                                                    record.Souradnice[l] = new PointD(pointsX[m], pointsY[m]);
                                                 }
 
                                                 md.Objekty.Add(record);
@@ -253,8 +250,6 @@ namespace Server {
 
             for(int i =0; i < cesty.Length; i++) {                      //prohledáváme všechny databáze
                 for(int j = 1; j < cesty[i].Length; j++) {              //a všechny vrstvy každé databáze
-
-                    MapData md = new MapData(cesty[i][j]);
 
                     //Načteme obecné položky shapu:
                     using(FileStream fs=new FileStream(cesty[i][j]+ "/data.shp", FileMode.Open, FileAccess.Read)) {
