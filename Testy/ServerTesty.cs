@@ -111,8 +111,8 @@ namespace Testy
 
         [Theory]
         [InlineData(new byte[] { 9 }, "Špatný požadavek.")]
-        [InlineData(new byte[] { 2, 0 }, "Špatná velikost požadavku.")]
-        [InlineData(new byte[] { 3, 99, 0, 0, 0 }, "Velikost dat nesouhlasí.")]
+        [InlineData(new byte[] { (byte)TypOperace.Info, 0 }, "Špatná velikost požadavku.")]
+        [InlineData(new byte[] { (byte)TypOperace.Data, 99, 0, 0, 0 }, "Velikost dat nesouhlasí.")]
         public void PoskozenyPozadavekVraciChybu(byte[] pozadavek, string zprava)
         {
             byte[] odpoved = Posli(pozadavek);

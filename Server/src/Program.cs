@@ -141,7 +141,7 @@ namespace Server {
                                         // Only types 3 (polyline) and 5 (polygon) share this
                                         // layout; any other type is logged and the rest of its
                                         // content is skipped.
-                                        if(shapeType == 5 || shapeType == 3) {
+                                        if(shapeType == (int)TypObjektu.Polygon || shapeType == (int)TypObjektu.Poly_line) {
 
                                             double[] bBox=new double[4];
 
