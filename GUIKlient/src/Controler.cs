@@ -165,7 +165,7 @@ namespace GUIKlient
         }
 
         /// <summary>
-        /// Vytvoří awbpňadavek na vrstvy dat na serveru.
+        /// Vytvoří požadavek na vrstvy dat na serveru.
         /// </summary>
         /// <param name="lbox">Okno s checkboxami pro zobrazení</param>
         /// <param name="x">Textbox pro minimální souřadnici hodnoty x, která je na serveru k dispozici.</param>
@@ -244,8 +244,8 @@ namespace GUIKlient
             }
         }
         /// <summary>
-        /// Aktualizuje vrstvy ve vueve vlevo.
-        /// /// </summary>
+        /// Aktualizuje vrstvy v seznamu vlevo.
+        /// </summary>
         /// <param name="lbox">CheckedListBox</param>
         public void AktualizujVrstvy(ref CheckedListBox lbox)
         {

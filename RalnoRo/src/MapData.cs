@@ -112,11 +112,11 @@ namespace RalnoRo
         /// </summary>
         Jednoduche = 1,
         /// <summary>
-        /// Obsahuje 2 un u_proměnou. Soubor je místně tří.ozměrný
+        /// Obsahuje 2 souřadnice a u_proměnnou M. Soubor je místně třírozměrný
         /// </summary>
         Meritko = 2,
         /// <summary>
-        /// Obsahuje 2 un u_proměnou. Soubor je věrně tří.ozměrný
+        /// Obsahuje 3 souřadnice a u_proměnnou M. Soubor je věrně třírozměrný
         /// </summary>
         Zetko = 3
     }
