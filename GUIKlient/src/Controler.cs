@@ -374,12 +374,12 @@ namespace GUIKlient
         /// </summary>
         /// <param name="data">Data k testu</param>
         /// <returns>Co nejvěrnější reprezentaci data.</returns>
-        private DataStruct TestSouradnic(String lat1, String long1, String lat2, String long2)
+        private DataStruct TestSouradnic(String minX, String minY, String maxX, String maxY)
         {
             Double x1, y1, x2, y2;
             // TryParse uses the current culture, so the decimal separator must match the system
             // settings.
-            if (!(Double.TryParse(lat1, out x1) && Double.TryParse(long1, out y1) && Double.TryParse(lat2, out x2) && Double.TryParse(long2, out y2)))
+            if (!(Double.TryParse(minX, out x1) && Double.TryParse(minY, out y1) && Double.TryParse(maxX, out x2) && Double.TryParse(maxY, out y2)))
             {
                 throw new FormatException("Špatně zadané souřadnice pro vykreslení.");
             }
@@ -390,10 +390,10 @@ namespace GUIKlient
         /// </summary>
         /// <param name="data">Data k testu</param>
         /// <returns>Co nejvěrnější reprezentaci data.</returns>
-        private PointF TestSouradnic(String lat1, String long1)
+        private PointF TestSouradnic(String souradniceX, String souradniceY)
         {
             float x, y;
-            if (!(float.TryParse(lat1, out x) && float.TryParse(long1, out y)))
+            if (!(float.TryParse(souradniceX, out x) && float.TryParse(souradniceY, out y)))
             {
                 throw new FormatException("Špatně zadané souřadnice pro vykreslení.");
             }
